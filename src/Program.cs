@@ -6,7 +6,7 @@ namespace MofangShell
 {
     internal static class Program
     {
-        private const string MutexName = "Local\\ZalnenexNumberCube.DesktopShell.v1";
+        internal const string MutexName = "Local\\ZalnenexNumberCube.DesktopShell.v1";
 
         [STAThread]
         private static int Main()
