@@ -135,7 +135,6 @@ namespace MofangShell {
             if (_nodeProcess == null) {
                 throw new InvalidOperationException("无法启动本地服务：进程创建失败。");
             }
-            AttachExitedWatch(_nodeProcess);
 
             // 240 polls × 250 ms ≈ 60 seconds, plus up to 1.5 s per probe timeout.
             for (int i = 0; i < 240; i++) { // 最长约 60 秒
@@ -147,7 +146,9 @@ namespace MofangShell {
                     throw new InvalidOperationException("本地服务进程意外退出，请检查 runtime\\node 与程序目录是否完整。");
                 }
                 var ready = await IsReadyAsync(port).ConfigureAwait(false);
-                if (ready) { return true; }
+                // Watched only once ready: an exit before that is a failed start, which this loop
+                // reports.
+                if (ready) { AttachExitedWatch(_nodeProcess); return true; }
                 await Task.Delay(250).ConfigureAwait(false);
             }
             // 仍存活但 sentinel 未出现：杀掉进程。

@@ -28,17 +28,17 @@ public class NodeServerManagerTests {
         } catch (WebException) { return null; }
     }
 
-    /// <summary>Another program on the port: 200 to every request, no sentinel.</summary>
+    /// <summary>Another program on the port: the given status to every request, no sentinel.</summary>
     private sealed class Foreign : IDisposable {
         private readonly TcpListener _listener;
 
-        public Foreign(int port) {
+        public Foreign(int port, string status = "200 OK") {
             _listener = new TcpListener(IPAddress.Loopback, port);
             // The port may still have closed connections of an earlier service in TIME_WAIT.
             _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             _listener.Start();
             Task.Run(async () => {
-                byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
                 try {
                     while (true) {
                         using (var client = await _listener.AcceptTcpClientAsync()) {
@@ -74,6 +74,16 @@ public class NodeServerManagerTests {
             await manager.EnsureReadyAsync();
             Assert.Equal(17889, manager.Port);
             Assert.Contains(Sentinel, Health(17889));
+        }
+        // A program answering non-200 looks like a free port: the service started there exits at
+        // once (port in use), which is a failed start, not an unexpected exit.
+        bool exited = false;
+        using (new Foreign(17888, "500 Internal Server Error"))
+        using (var manager = new NodeServerManager()) {
+            manager.ProcessExitedUnexpectedly += (s, e) => exited = true;
+            await manager.EnsureReadyAsync();
+            Assert.Equal(17889, manager.Port);
+            Assert.False(exited);
         }
         using (new Foreign(17888))
         using (new Foreign(17889))
