@@ -96,15 +96,15 @@ namespace MofangShell {
                 // Wait up to 40 × 250 ms, about 10 seconds, for the old service to release the
                 // port; probing stops as soon as nothing answers.
                 for (int i = 0; i < 40; i++) {
-                    var k = await ProbeHealthAsync(port).ConfigureAwait(false);
-                    if (k == HealthKind.None) { break; }
+                    var current = await ProbeHealthAsync(port).ConfigureAwait(false);
+                    if (current == HealthKind.None) { break; }
                     await Task.Delay(250).ConfigureAwait(false);
                 }
                 // Probe once more after the loop, because the last iteration may have ended on a
                 // delay without re-checking. If the port is still held, by the old copy or
                 // anything else, this port is given up.
-                var k2 = await ProbeHealthAsync(port).ConfigureAwait(false);
-                if (k2 != HealthKind.None) {
+                var afterWait = await ProbeHealthAsync(port).ConfigureAwait(false);
+                if (afterWait != HealthKind.None) {
                     return false;
                 }
             } else if (kind == HealthKind.Foreign) {
@@ -333,10 +333,10 @@ namespace MofangShell {
             }
 
             // 退回系统 PATH 里的 node
-            string path2 = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
+            string pathVariable = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
             // Blank or invalid PATH entries are skipped; the first node.exe found wins. An empty
             // result makes EnsureReadyAsync throw.
-            foreach (string part in path2.Split(Path.PathSeparator)) {
+            foreach (string part in pathVariable.Split(Path.PathSeparator)) {
                 try {
                     string probe = Path.Combine(part.Trim(), "node.exe");
                     if (File.Exists(probe)) { return probe; }
