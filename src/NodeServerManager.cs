@@ -243,7 +243,7 @@ namespace MofangShell {
                 req.ContentLength = 0;
                 // The response body is ignored; only sending the request matters. Any failure,
                 // including timeout or refusal, is swallowed.
-                using (var resp = (HttpWebResponse)req.GetResponse()) { }
+                using (req.GetResponse()) { }
             } catch { }
         }
 
